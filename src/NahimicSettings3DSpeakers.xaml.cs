@@ -528,7 +528,7 @@ namespace NahimicSettingsWPFControls
 				{
 					switch (speakerButton.Name)
 					{
-						case "PART_NSSpeakerFC":
+						case "PART_NSSpeakerFC71":
 							break;
 						case "PART_NSSpeakerFL71":
 							{
@@ -721,6 +721,6 @@ namespace NahimicSettingsWPFControls
         public static readonly DependencyProperty NSSpeakersProperty = DependencyProperty.Register("NSSpeakers", typeof(NSSpeakerList), typeof(NahimicSettings3DSpeakers));
         public static readonly DependencyProperty NSSpeakersRadiusProperty = DependencyProperty.Register("NSSpeakersRadius", typeof(double), typeof(NahimicSettings3DSpeakers));
         public static readonly DependencyProperty NSSpeakersDraggableProperty = DependencyProperty.Register("NSSpeakersDraggable", typeof(bool), typeof(NahimicSettings3DSpeakers));
-		public static readonly DependencyProperty MMdeviceIDProperty = DependencyProperty.Register("MMdeviceID", typeof(string), typeof(NahimicSettings3DSpeakers));
+		public static readonly DependencyProperty MMdeviceIDProperty = DependencyProperty.Register("MMDeviceID", typeof(string), typeof(NahimicSettings3DSpeakers));
 	}
 }

@@ -358,12 +358,11 @@ namespace NahimicSettingsWPFControls
             NSPreset preset = new NSPreset(fileName);
 
             _presets.Add(preset);
-            // The preset is not on disk yet, so the rescan drops the instance added just above;
-            // SavePreset later writes the file, using that preset's FileName.
-            ResetPresetList();
             NS_SetCurrentPresetSaveState(true);
             NS_SetCurrentPresetName(preset, false);
             SavePreset(preset);
+            // Rescans once SavePreset has written the preset's file, so the list holds it.
+            ResetPresetList();
         }
 
         public void DeleteCurrentPreset()
@@ -399,8 +398,8 @@ namespace NahimicSettingsWPFControls
         {
             NSPreset preset = CurrentPreset;
 
-            // The trimmed input is returned even when it was rejected or changed to make it
-            // unique, so callers may get a name that differs from preset.Name.
+            // Returns the preset's name, which differs from the input when that was rejected or
+            // made unique.
             sNewPresetName = sNewPresetName.Trim();
             if (!sNewPresetName.Equals(preset.Name))
             {
@@ -415,7 +414,7 @@ namespace NahimicSettingsWPFControls
             ResetPresetList();
             NS_SetCurrentPresetName(preset, false);
 
-            return sNewPresetName;
+            return preset.Name;
         }
         /// <summary>
         /// Writes the current settings straight to the given path; the preset list does not change.

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace NahimicSettingsExample
+{
+    public partial class App : Application
+    {
+    }
+}

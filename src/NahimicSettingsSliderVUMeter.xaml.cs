@@ -124,6 +124,9 @@ namespace NahimicSettingsWPFControls
             val.Duration = new Duration(TimeSpan.FromMilliseconds(80));
             val.Completed += delegate
             {
+                // A finished animation still holds the value: hand it to the slider, then let go.
+                PART_NSSlider.Value = valueToDraw;
+                PART_NSSlider.BeginAnimation(Slider.ValueProperty, null);
                 IsBlind = false;
                 IsMuted = false;
             };

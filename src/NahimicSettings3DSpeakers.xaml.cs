@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows;
@@ -260,8 +261,11 @@ namespace NahimicSettingsWPFControls
                 }
 			}
             catch (COMException) { }
+            finally
+            {
 			NahimicSettingsBaseControl.s_NahimicSettings.SerializeOnWrite(true);
 			IsBlind = false;
+            }
 		}
 
 		private void UpdateSpeakersMMdevice()
@@ -275,6 +279,14 @@ namespace NahimicSettingsWPFControls
 		private void NahimicSettingsBaseControl_Unloaded(object sender, RoutedEventArgs e)
 		{
 			UnsubscribeFromNSetting();
+            // Loaded adds these handlers each time it runs.
+            foreach (NahimicSettingsSpeakerButton speakerButton in PART_NS3DCanvas.Children.OfType<NahimicSettingsSpeakerButton>())
+            {
+                speakerButton.PreviewMouseMove -= NSSpeaker_MouseMove;
+                speakerButton.Click -= NSSpeaker_Click;
+                speakerButton.PreviewMouseDown -= NSSPeaker_MouseDown;
+                speakerButton.PreviewMouseUp -= NSSPeaker_MouseUp;
+            }
 		}
 
         public override void Notify(ENahimicSetting eSetting)
@@ -306,13 +318,13 @@ namespace NahimicSettingsWPFControls
             {
                 NahimicSettingsSpeakerButton speakerButton = (NahimicSettingsSpeakerButton)sender;
                 NSSpeaker speaker = getSpeakerFromButton(speakerButton);
+                speakerButton.IsDragging = true;
 
                 Thread dragTimer = new Thread(delegate()
                     {
                         if (this != null)
                         {
                             //Mouse down, start timer of 120ms
-                            speakerButton.IsDragging = true;
                             Thread.Sleep(120); // Pausing the timer thread alone for 120ms
 
                             Dispatcher.Invoke(DispatcherPriority.DataBind, new System.Action(() =>
@@ -338,7 +350,7 @@ namespace NahimicSettingsWPFControls
             NSSpeaker speaker = getSpeakerFromButton(speakerButton);
             speakerButton.IsDragging = false;
             speakerButton.IsMovable = false;
-            Mouse.OverrideCursor = Cursors.Arrow;
+            Mouse.OverrideCursor = null;
             speaker.StopLoopAudio();
         }
 
@@ -358,7 +370,7 @@ namespace NahimicSettingsWPFControls
 
             speakerButton.IsDragging = false;
             speakerButton.IsMovable = false;
-            Mouse.OverrideCursor = Cursors.Arrow;
+            Mouse.OverrideCursor = null;
             speaker.Play();
         }
 
@@ -389,7 +401,7 @@ namespace NahimicSettingsWPFControls
             Canvas.SetRight(speakerButton, 0);
             Canvas.SetBottom(speakerButton, 0);
 
-            speakerButton.Content = (int)speaker.NSAngle;
+            speakerButton.Content = (int)(speaker.NSAngle * (180 / Math.PI));
 		}
 
         private void PlaySpeakerDemoSound(ENahimicSetting eAudioChannelSetting)
@@ -529,6 +541,7 @@ namespace NahimicSettingsWPFControls
 					switch (speakerButton.Name)
 					{
 						case "PART_NSSpeakerFC71":
+						case "PART_NSSpeakerFC51":
 							break;
 						case "PART_NSSpeakerFL71":
 							{
@@ -564,6 +577,66 @@ namespace NahimicSettingsWPFControls
 							{
 								PART_NSSpeakerSL71.Speaker.NSAngle = -angle;
 								UpdateSpeakerAngle(PART_NSSpeakerSL71.Speaker);
+								break;
+							}
+						case "PART_NSSpeakerFL51":
+							{
+								PART_NSSpeakerFR51.Speaker.NSAngle = -angle;
+								UpdateSpeakerAngle(PART_NSSpeakerFR51.Speaker);
+								break;
+							}
+						case "PART_NSSpeakerFR51":
+							{
+								PART_NSSpeakerFL51.Speaker.NSAngle = -angle;
+								UpdateSpeakerAngle(PART_NSSpeakerFL51.Speaker);
+								break;
+							}
+						case "PART_NSSpeakerRL51":
+							{
+								PART_NSSpeakerRR51.Speaker.NSAngle = -angle;
+								UpdateSpeakerAngle(PART_NSSpeakerRR51.Speaker);
+								break;
+							}
+						case "PART_NSSpeakerRR51":
+							{
+								PART_NSSpeakerRL51.Speaker.NSAngle = -angle;
+								UpdateSpeakerAngle(PART_NSSpeakerRL51.Speaker);
+								break;
+							}
+						case "PART_NSSpeakerFL40":
+							{
+								PART_NSSpeakerFR40.Speaker.NSAngle = -angle;
+								UpdateSpeakerAngle(PART_NSSpeakerFR40.Speaker);
+								break;
+							}
+						case "PART_NSSpeakerFR40":
+							{
+								PART_NSSpeakerFL40.Speaker.NSAngle = -angle;
+								UpdateSpeakerAngle(PART_NSSpeakerFL40.Speaker);
+								break;
+							}
+						case "PART_NSSpeakerRL40":
+							{
+								PART_NSSpeakerRR40.Speaker.NSAngle = -angle;
+								UpdateSpeakerAngle(PART_NSSpeakerRR40.Speaker);
+								break;
+							}
+						case "PART_NSSpeakerRR40":
+							{
+								PART_NSSpeakerRL40.Speaker.NSAngle = -angle;
+								UpdateSpeakerAngle(PART_NSSpeakerRL40.Speaker);
+								break;
+							}
+						case "PART_NSSpeakerFL20":
+							{
+								PART_NSSpeakerFR20.Speaker.NSAngle = -angle;
+								UpdateSpeakerAngle(PART_NSSpeakerFR20.Speaker);
+								break;
+							}
+						case "PART_NSSpeakerFR20":
+							{
+								PART_NSSpeakerFL20.Speaker.NSAngle = -angle;
+								UpdateSpeakerAngle(PART_NSSpeakerFL20.Speaker);
 								break;
 							}
 						default:

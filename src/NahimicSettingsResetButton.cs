@@ -43,13 +43,16 @@ namespace NahimicSettingsWPFControls
                     NahimicSettingsBaseControl.s_NahimicSettings.GetFloatTraits(resetSetting.NSetting, out fDefaultValue, out minValue, out maxValue);
                     NahimicSettingsBaseControl.s_NahimicSettings.SetFloatSetting(resetSetting.NSetting, fDefaultValue);
                 }
-                NahimicSettingsBaseControl.ReleaseNahimicSettings();
             }
             catch (System.Runtime.InteropServices.COMException ex)
             {
                 Console.Out.WriteLine("Error ! Not supported settings: " + ex.Message);
                 return;
-            }            
+            }
+            finally
+            {
+                NahimicSettingsBaseControl.ReleaseNahimicSettings();
+            }
         }
     }
 }

@@ -44,6 +44,10 @@ namespace NahimicSettingsWPFControls
         /// </summary>
         private static DispatcherTimer vumeterTimer = new DispatcherTimer();
         private static int instanceCounter = 0;
+        // Set once this instance's Loaded has counted it, so Unloaded uncounts only what was counted.
+        private bool isCounted = false;
+        // Counts presses, so a release's delayed clear of IsBlind skips a press that came after it.
+        private int mouseDownCount = 0;
 
         public NahimicSettingsSliderVUMeter()
         {
@@ -194,6 +198,7 @@ namespace NahimicSettingsWPFControls
                         NahimicSettingsBaseControl.s_NahimicSettings.SetBoolSetting(ENahimicSetting.NS_SETTING_VOICE_UI, true);
                     }
                     NahimicSettingsSliderVUMeter.instanceCounter++;
+                    isCounted = true;
                 }
 
             }
@@ -211,11 +216,15 @@ namespace NahimicSettingsWPFControls
                 // Removing a new delegate works because delegates for the same method and target
                 // compare equal.
                 vumeterTimer.Tick -= new EventHandler(UpdateVumeter);
-                NahimicSettingsSliderVUMeter.instanceCounter--;
-                if (NahimicSettingsSliderVUMeter.instanceCounter == 0)
+                if (isCounted)
                 {
-                    NahimicSettingsSliderVUMeter.vumeterTimer.Stop();
-                    NahimicSettingsBaseControl.s_NahimicSettings.SetBoolSetting(ENahimicSetting.NS_SETTING_VOICE_UI, false);
+                    isCounted = false;
+                    NahimicSettingsSliderVUMeter.instanceCounter--;
+                    if (NahimicSettingsSliderVUMeter.instanceCounter == 0)
+                    {
+                        NahimicSettingsSliderVUMeter.vumeterTimer.Stop();
+                        NahimicSettingsBaseControl.s_NahimicSettings.SetBoolSetting(ENahimicSetting.NS_SETTING_VOICE_UI, false);
+                    }
                 }
             }
             UnsubscribeFromNSetting();
@@ -229,12 +238,14 @@ namespace NahimicSettingsWPFControls
         private void NSSlider_MouseDown(object sender, MouseButtonEventArgs e)
         {
             IsBlind = true;
+            mouseDownCount++;
         }
 
         private void NSSlider_MouseUp(object sender, MouseButtonEventArgs e)
         {
             // Keeps IsBlind set for 300 ms after release, so echoed updates do not move the thumb,
-            // then clears it on the UI thread.
+            // then clears it on the UI thread unless the slider was pressed again.
+            int releasedDownCount = mouseDownCount;
             Thread blindThread = new Thread(() =>
             {
                 if (this != null)
@@ -242,7 +253,10 @@ namespace NahimicSettingsWPFControls
                     Thread.Sleep(300);
                     this.Dispatcher.Invoke(DispatcherPriority.DataBind, new Action(() =>
                     {
-                        IsBlind = false;
+                        if (mouseDownCount == releasedDownCount)
+                        {
+                            IsBlind = false;
+                        }
                     }));
                 }
             });

@@ -3,8 +3,7 @@ using System.Windows.Controls;
 namespace NahimicSettingsWPFControls
 {
     /// <summary>
-    /// A speaker of NahimicSettings3DSpeakers. IsDragging is set from the drag timer's own thread,
-    /// so it is a plain property.
+    /// A speaker of NahimicSettings3DSpeakers.
     /// </summary>
     public class NahimicSettingsSpeakerButton : Button
     {

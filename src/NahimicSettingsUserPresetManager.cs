@@ -50,12 +50,14 @@ namespace NahimicSettingsWPFControls
         /// means nothing is pending.
         /// </summary>
         private bool? _saveState = true;
+        private readonly object _saveStateLock = new object();
         private Timer _saveStateTimer;
         private WaitHandle _saveStateWaitHandle = new EventWaitHandle(false, EventResetMode.ManualReset);
 
         /// <summary>
-        /// Starts true, so a constructor that throws leaves Dispose with nothing to release; it is
-        /// set to false only after setup has finished.
+        /// Starts true, so a constructor that throws leaves Dispose with nothing to release (the
+        /// constructor takes the service reference last); it is set to false only after setup has
+        /// finished.
         /// </summary>
         private bool _bDisposed = true;
 
@@ -64,16 +66,16 @@ namespace NahimicSettingsWPFControls
             IsBlind = false;
             IsMuted = false;
 
-            // Takes a reference on the shared settings service that lasts for the whole life of
-            // the manager; Dispose(bool) releases it.
-            NahimicSettingsBaseControl.UseNahimicSettings();
-            NahimicSettingsBaseControl.s_NahimicSettingsObserverHandler.Subscribe(this);
-
             if (!Directory.Exists(NSPresetDirectory))
             {
                 Directory.CreateDirectory(NSPresetDirectory);
             }
             InitPresetList();
+
+            // Takes a reference on the shared settings service that lasts for the whole life of
+            // the manager; Dispose(bool) releases it.
+            NahimicSettingsBaseControl.UseNahimicSettings();
+            NahimicSettingsBaseControl.s_NahimicSettingsObserverHandler.Subscribe(this);
 
             _bDisposed = false;
         }
@@ -82,6 +84,14 @@ namespace NahimicSettingsWPFControls
         {
             if (!_bDisposed)
             {
+                // Stops the timer and waits for a running callback, then publishes what the timer
+                // still had pending.
+                if (_saveStateTimer != null && _saveStateTimer.Dispose(_saveStateWaitHandle))
+                {
+                    _saveStateWaitHandle.WaitOne();
+                    SetCurrentSavedState(null);
+                }
+                _saveStateWaitHandle.Dispose();
                 NahimicSettingsBaseControl.s_NahimicSettingsObserverHandler.Unsubscribe(this);
                 NahimicSettingsBaseControl.ReleaseNahimicSettings();
                 _bDisposed = true;
@@ -279,7 +289,10 @@ namespace NahimicSettingsWPFControls
             IsBlind = true;
             // Queues a saved state of true. SettingChanged calls made by the load only restart the
             // 400 ms timer and keep this value, so a fresh load is reported as saved.
-            _saveState = true;
+            lock (_saveStateLock)
+            {
+                _saveState = true;
+            }
 
             if(_saveStateTimer != null)
             {
@@ -296,15 +309,18 @@ namespace NahimicSettingsWPFControls
         }
 
         /// <summary>
-        /// Runs on a thread-pool thread. It publishes the pending state once and then clears it, so
-        /// a later change starts a new unsaved cycle.
+        /// Runs on a thread-pool thread, and from Dispose. It publishes the pending state once and
+        /// then clears it, so a later change starts a new unsaved cycle.
         /// </summary>
         private void SetCurrentSavedState(object state)
         {
-            if (_saveState != null)
+            lock (_saveStateLock)
             {
-                NS_SetCurrentPresetSaveState(_saveState.Value);
-                _saveState = null;
+                if (_saveState != null)
+                {
+                    NS_SetCurrentPresetSaveState(_saveState.Value);
+                    _saveState = null;
+                }
             }
         }
 
@@ -368,7 +384,7 @@ namespace NahimicSettingsWPFControls
         public void DeleteCurrentPreset()
         {
             NSPreset preset = CurrentPreset;
-            if (preset == null)
+            if (preset == null || preset.IsDefault)
             {
                 return;
             }
@@ -397,11 +413,16 @@ namespace NahimicSettingsWPFControls
         public String RenameCurrentPreset(String sNewPresetName)
         {
             NSPreset preset = CurrentPreset;
+            if (preset == null)
+            {
+                return null;
+            }
 
-            // Returns the preset's name, which differs from the input when that was rejected or
-            // made unique.
+            // Returns null when there is no current preset, else the preset's name, which differs
+            // from the input when that was rejected or made unique. Default presets are read-only,
+            // so their name stays.
             sNewPresetName = sNewPresetName.Trim();
-            if (!sNewPresetName.Equals(preset.Name))
+            if (!preset.IsDefault && !sNewPresetName.Equals(preset.Name))
             {
                 String validPresetName = validatePresetName(sNewPresetName);
                 if (validPresetName != null)
@@ -570,10 +591,13 @@ namespace NahimicSettingsWPFControls
             if (nSPresetSupportList.Contains(new NSPresetSupportEntry() { NSetting = value }) && currentPreset != null && !currentPreset.IsDefault)
             {
                 int newTimerValue = 400;
-                if (_saveState == null)
+                lock (_saveStateLock)
                 {
-                    newTimerValue = 300;
-                    _saveState = false;
+                    if (_saveState == null)
+                    {
+                        newTimerValue = 300;
+                        _saveState = false;
+                    }
                 }
 
                 if(_saveStateTimer != null)

@@ -586,9 +586,8 @@ namespace NahimicSettingsWPFControls
         /// </summary>
         public void SettingChanged(ENahimicSetting value)
         {
-            NSPresetSupportList nSPresetSupportList = NSPresetSupportSettings as NSPresetSupportList;
             NSPreset currentPreset = CurrentPreset;
-            if (nSPresetSupportList.Contains(new NSPresetSupportEntry() { NSetting = value }) && currentPreset != null && !currentPreset.IsDefault)
+            if (NSPresetSupportSettings.Contains(new NSPresetSupportEntry() { NSetting = value }) && currentPreset != null && !currentPreset.IsDefault)
             {
                 int newTimerValue = 400;
                 lock (_saveStateLock)
